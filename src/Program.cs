@@ -15,6 +15,14 @@ namespace WelvoBex
         static SystemInfo info = new SystemInfo();
         static void Main(string[] args)
         {
+            if (args.Length > 0 && args[0] == "show")
+            {
+                show().Wait();
+            }
+            else
+            {
+                RegisterDevice().Wait();
+            }
         }
 
         /// <summary>
