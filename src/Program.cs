@@ -33,12 +33,11 @@ namespace WelvoBex
         {
             try
             {
-                Model.Response nss = new Model.Response();
                 ObjectCache cache = MemoryCache.Default;
                 // MemoryCache.Default lives only in this process, so a cached key does not survive
                 // a restart.
-                string CacheKey = cache["KEY"] as string;
-                if (CacheKey == null)
+                string cachedKey = cache["KEY"] as string;
+                if (cachedKey == null)
                 {
                     //client
                     client.BaseAddress = new Uri(ConfigurationManager.AppSettings["BASEADDRESS"]);
@@ -46,17 +45,16 @@ namespace WelvoBex
                     client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                     client.DefaultRequestHeaders.Add("APIKEY", "YOUR_API_KEY");
 
-                    var ns = await RequestKeyAsync();
+                    Model.Response registration = await RequestKeyAsync();
                     CacheItemPolicy cacheItemPolicy = new CacheItemPolicy();
-                    nss = ns;
                     // Expiry is absolute: the key is dropped 15 days after caching, however often
                     // it is read.
                     cacheItemPolicy.AbsoluteExpiration = DateTime.Now.AddDays(15.0);
                     // When status is false nothing is cached and no browser opens, so the next
                     // call registers again.
-                    if (nss.status)
+                    if (registration.status)
                     {
-                        cache.Set("KEY", nss.key, cacheItemPolicy);
+                        cache.Set("KEY", registration.key, cacheItemPolicy);
                         Console.WriteLine("################################################");
                         Console.WriteLine("##############   QUALELIA TECHNOLOGIES   ############");
                         Console.WriteLine("############## Device Authenticator ############");
@@ -73,15 +71,15 @@ namespace WelvoBex
                         switch (Console.ReadLine().ToUpper())
                         {
                             case "C":
-                                Process.Start("chrome", ConfigurationManager.AppSettings["BASEADDRESS"] + "/account/login?key=" + nss.key + "&authKey=" + nss.authCookie + "&client=" + ConfigurationManager.AppSettings["CLIENTCODE"]);
+                                Process.Start("chrome", ConfigurationManager.AppSettings["BASEADDRESS"] + "/account/login?key=" + registration.key + "&authKey=" + registration.authCookie + "&client=" + ConfigurationManager.AppSettings["CLIENTCODE"]);
                                 break;
                             case "F":
-                                Process.Start("firefox", ConfigurationManager.AppSettings["BASEADDRESS"] + "/account/login?key=" + nss.key + "&authKey=" + nss.authCookie + "&client=" + ConfigurationManager.AppSettings["CLIENTCODE"]);
+                                Process.Start("firefox", ConfigurationManager.AppSettings["BASEADDRESS"] + "/account/login?key=" + registration.key + "&authKey=" + registration.authCookie + "&client=" + ConfigurationManager.AppSettings["CLIENTCODE"]);
                                 break;
                             default:
                                 // Starting a bare URL lets the shell open it with the user's
                                 // default browser.
-                                Process.Start(ConfigurationManager.AppSettings["BASEADDRESS"] + "/account/login?key=" + nss.key + "&authKey=" + nss.authCookie + "&client=" + ConfigurationManager.AppSettings["CLIENTCODE"]);
+                                Process.Start(ConfigurationManager.AppSettings["BASEADDRESS"] + "/account/login?key=" + registration.key + "&authKey=" + registration.authCookie + "&client=" + ConfigurationManager.AppSettings["CLIENTCODE"]);
                                 break;
                         }
                     }
@@ -90,7 +88,7 @@ namespace WelvoBex
                 {
                     // The cached path carries no authKey because only the key, not the authCookie,
                     // is cached.
-                    Process.Start(ConfigurationManager.AppSettings["BASEADDRESS"] + "/account/login?key=" + CacheKey + "&client=" + ConfigurationManager.AppSettings["CLIENTCODE"]);
+                    Process.Start(ConfigurationManager.AppSettings["BASEADDRESS"] + "/account/login?key=" + cachedKey + "&client=" + ConfigurationManager.AppSettings["CLIENTCODE"]);
                 }
             }
             catch (Exception ex)
@@ -119,8 +117,7 @@ namespace WelvoBex
             HttpResponseMessage response = await client.PostAsJsonAsync("api/core/device/register", sys_info);
             response.EnsureSuccessStatusCode();  // Throw if not a success code.
             // Deserialize the response body.
-            var nst = await response.Content.ReadAsAsync<Model.Response>();
-            return nst;
+            return await response.Content.ReadAsAsync<Model.Response>();
         }
 
         static async Task show()
