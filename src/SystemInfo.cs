@@ -29,10 +29,8 @@ namespace WelvoBex
         {
             informations.MachineName = Environment.MachineName;
             informations.RequestDate = DateTime.Now;
-            informations.AuthKeys = new List<Model.Keys>();
             // Order of keys: MAC addresses, BIOS, processors, disks, then IPv4 address.
-            informations.AuthKeys = informations.AuthKeys
-                                    .Concat(MacAddress())
+            informations.AuthKeys = MacAddress()
                                     .Concat(BIOS())
                                     .Concat(Processor())
                                     .Concat(HardDiscIDs())
@@ -48,15 +46,15 @@ namespace WelvoBex
          List<Model.Keys> MacAddress()
         {
             List<Model.Keys> models = new List<Model.Keys>();
-            ManagementObjectSearcher ninstances = new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapterConfiguration");
-            ManagementObjectCollection instances = ninstances.Get();
-            int nwAdap = 0;
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapterConfiguration");
+            ManagementObjectCollection instances = searcher.Get();
+            int number = 0;
             foreach (ManagementObject mo in instances)
             {
                 if (mo["MACAddress"] != null)
                 {
-                    nwAdap = nwAdap + 1;
-                    models.Add(new Model.Keys { Name = "MAC" + nwAdap.ToString(), Key = mo["MACAddress"].ToString() });
+                    number = number + 1;
+                    models.Add(new Model.Keys { Name = "MAC" + number.ToString(), Key = mo["MACAddress"].ToString() });
                 }
             }
             return models;
@@ -70,13 +68,13 @@ namespace WelvoBex
         {
             List<Model.Keys> models = new List<Model.Keys>();
 
-            ManagementObjectSearcher ninstances = new ManagementObjectSearcher("SELECT * FROM Win32_DiskDrive");
-            ManagementObjectCollection instances = ninstances.Get();
-            int nwAdap = 0;
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_DiskDrive");
+            ManagementObjectCollection instances = searcher.Get();
+            int number = 0;
             foreach (ManagementObject mo in instances)
             {
-                nwAdap = nwAdap + 1;
-                models.Add(new Model.Keys { Name = "DeviceID" + nwAdap.ToString(), Key = mo["SerialNumber"].ToString() });
+                number = number + 1;
+                models.Add(new Model.Keys { Name = "DeviceID" + number.ToString(), Key = mo["SerialNumber"].ToString() });
             }
             return models;
         }
@@ -87,13 +85,13 @@ namespace WelvoBex
          List<Model.Keys> Processor()
         {
             List<Model.Keys> models = new List<Model.Keys>();
-            ManagementObjectSearcher ninstances = new ManagementObjectSearcher("SELECT * FROM Win32_Processor");
-            ManagementObjectCollection instances = ninstances.Get();
-            int nwAdap = 0;
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Processor");
+            ManagementObjectCollection instances = searcher.Get();
+            int number = 0;
             foreach (ManagementObject mo in instances)
             {
-                nwAdap = nwAdap + 1;
-                models.Add(new Model.Keys { Name = "ProcessorId" + nwAdap.ToString(), Key = mo["ProcessorId"].ToString() });
+                number = number + 1;
+                models.Add(new Model.Keys { Name = "ProcessorId" + number.ToString(), Key = mo["ProcessorId"].ToString() });
             }
             return models;
         }
@@ -104,13 +102,13 @@ namespace WelvoBex
          List<Model.Keys> BIOS()
         {
             List<Model.Keys> models = new List<Model.Keys>();
-            ManagementObjectSearcher ninstances = new ManagementObjectSearcher("SELECT * FROM Win32_BIOS");
-            ManagementObjectCollection instances = ninstances.Get();
-            int nwAdap = 0;
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_BIOS");
+            ManagementObjectCollection instances = searcher.Get();
+            int number = 0;
             foreach (ManagementObject mo in instances)
             {
-                nwAdap = nwAdap + 1;
-                models.Add(new Model.Keys { Name = "BIOS" + nwAdap.ToString(), Key = mo["SerialNumber"].ToString() });
+                number = number + 1;
+                models.Add(new Model.Keys { Name = "BIOS" + number.ToString(), Key = mo["SerialNumber"].ToString() });
             }
             return models;
         }
