@@ -39,11 +39,14 @@ namespace WelvoBex
                 string cachedKey = cache["KEY"] as string;
                 if (cachedKey == null)
                 {
-                    //client
-                    client.BaseAddress = new Uri(ConfigurationManager.AppSettings["BASEADDRESS"]);
-                    client.DefaultRequestHeaders.Accept.Clear();
-                    client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-                    client.DefaultRequestHeaders.Add("APIKEY", "YOUR_API_KEY");
+                    //client, set up once: an HttpClient that has sent a request refuses changes
+                    if (client.BaseAddress == null)
+                    {
+                        client.BaseAddress = new Uri(ConfigurationManager.AppSettings["BASEADDRESS"]);
+                        client.DefaultRequestHeaders.Accept.Clear();
+                        client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+                        client.DefaultRequestHeaders.Add("APIKEY", "YOUR_API_KEY");
+                    }
 
                     Model.Response registration = await RequestKeyAsync();
                     CacheItemPolicy cacheItemPolicy = new CacheItemPolicy();

@@ -62,7 +62,7 @@ namespace WelvoBex
 
          /// <summary>
          /// Every drive is numbered DeviceID1, DeviceID2 in WMI enumeration order; a drive with no
-         /// SerialNumber throws on ToString.
+         /// SerialNumber gets a null Key.
          /// </summary>
          List<Model.Keys> HardDiscIDs()
         {
@@ -74,7 +74,7 @@ namespace WelvoBex
             foreach (ManagementObject mo in instances)
             {
                 number = number + 1;
-                models.Add(new Model.Keys { Name = "DeviceID" + number.ToString(), Key = mo["SerialNumber"].ToString() });
+                models.Add(new Model.Keys { Name = "DeviceID" + number.ToString(), Key = mo["SerialNumber"]?.ToString() });
             }
             return models;
         }

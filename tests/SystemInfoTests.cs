@@ -50,10 +50,12 @@ namespace WelvoBex.Tests
         }
 
         [Fact]
-        public void SystemInformationsThrowsOnDiskWithoutSerialNumber()
+        public void SystemInformationsKeepsDiskWithoutSerialNumber()
         {
             Environment.SetEnvironmentVariable("WMI_DATA", WriteMachine("Win32_DiskDrive Model=NoSerial"));
-            Assert.Throws<NullReferenceException>(() => new SystemInfo().SystemInformations());
+            Model.Keys disk = new SystemInfo().SystemInformations().AuthKeys[6];
+            Assert.Equal("DeviceID3", disk.Name);
+            Assert.Null(disk.Key);
         }
 
         [Fact]
